@@ -83,7 +83,7 @@ public sealed class SimTransport : ITransport
             _t2 = (!m0 && !m1) ? _t2 + dt : 0; colok = _t2 / 100 >= 30;   // 3s kể từ khi dừng
             // A D200 of zero is treated as unset and rewritten to 50, which is 5 s; the star time
             // can never be zero.
-            int rst = Word(0x1180); if (rst == 0) { rst = 50; SetWord(0x1180, rst); }   // D200 mặc định 50
+            int rst = Word(0x1190); if (rst == 0) { rst = 50; SetWord(0x1190, rst); }   // D200 mặc định 50
             _t0 = (m0 || m1) ? _t0 + dt : 0;
             // With D200 = 50, the run timer reaches its limit after 5000 ms of running.
             bool fault = _t0 / 100 >= rst;
