@@ -59,9 +59,9 @@ public class MainForm : Form
     private readonly NumericUpDown _station = new() { Minimum = 0, Maximum = 15, Width = 50 };
     private readonly Button _connect = new() { Text = "Kết nối", Width = 110, Height = 32 };
     private readonly Label _link = new() { AutoSize = true, ForeColor = Muted, Padding = new Padding(8, 8, 0, 0) };
-    private readonly Label _state = new() { AutoSize = false, Height = 40, Dock = DockStyle.Fill, Font = new Font("Times New Roman", 16, FontStyle.Bold), Text = "CHƯA KẾT NỐI", AutoEllipsis = true };
-    private readonly ProgressBar _progress = new() { Dock = DockStyle.Fill, Height = 10, Maximum = 1000 };
-    private readonly Label _hint = new() { AutoSize = false, Height = 44, Dock = DockStyle.Fill, ForeColor = Muted, Text = "Chọn kiểu kết nối rồi bấm Kết nối" };
+    private readonly Label _state = new() { AutoSize = false, Height = 40, Dock = DockStyle.Top, Font = new Font("Times New Roman", 16, FontStyle.Bold), Text = "CHƯA KẾT NỐI", AutoEllipsis = true };
+    private readonly ProgressBar _progress = new() { Dock = DockStyle.Top, Height = 10, Maximum = 1000 };
+    private readonly Label _hint = new() { AutoSize = false, Height = 44, Dock = DockStyle.Top, ForeColor = Muted, Text = "Chọn kiểu kết nối rồi bấm Kết nối" };
     private readonly Button _start = Cmd("▶ BẮT ĐẦU TƯỚI", Green), _next = Cmd("⏭ CHUYỂN KHU", Blue), _stop = Cmd("■ DỪNG TƯỚI", Red);
     private readonly Label _pump = new() { AutoSize = true }, _tank = new() { AutoSize = true };
     private readonly Button _resetTank = new() { Text = "Xóa lỗi bồn / áp", Width = 190, Height = 30 };
@@ -69,8 +69,8 @@ public class MainForm : Form
     private readonly NumericUpDown _schedH = new() { Minimum = 0, Maximum = 23, Width = 55 };
     private readonly NumericUpDown _schedM = new() { Minimum = 0, Maximum = 59, Width = 55 };
     private readonly Button _schedSave = new() { Text = "Ghi", Width = 70, Height = 30 };
-    private readonly Label _schedRead = new() { Dock = DockStyle.Fill, Height = 24, ForeColor = Muted };
-    private readonly GroupBox _simBox = new() { Text = "Mô phỏng (không có PLC thật)", Dock = DockStyle.Fill, Height = 250, Visible = false };
+    private readonly Label _schedRead = new() { Dock = DockStyle.Top, Height = 24, ForeColor = Muted };
+    private readonly GroupBox _simBox = new() { Text = "Mô phỏng (không có PLC thật)", Dock = DockStyle.Top, Height = 250, Visible = false };
     private readonly CheckBox _simStop = new() { Text = "Đang nhấn DỪNG (X0 nhả)", AutoSize = true };
     private readonly CheckBox _simPump = new() { Text = "Bơm quá tải (X5 nhả)", AutoSize = true };
     private readonly CheckBox _simLow = new() { Text = "Bồn cạn (phao thấp X2)", AutoSize = true };
@@ -78,11 +78,11 @@ public class MainForm : Form
     private readonly CheckBox _simFast = new() { Text = "Tua nhanh ×60", AutoSize = true };
     private readonly CheckBox _bypassStop = new() { Text = "Bỏ qua nút DỪNG X0 · M60", AutoSize = true };
     private readonly CheckBox _bypassPump = new() { Text = "Bỏ qua nhiệt bơm X5 · M61", AutoSize = true };
-    private readonly FlowLayoutPanel _bypassFlow = new() { Dock = DockStyle.Fill, Height = 58, FlowDirection = FlowDirection.TopDown, WrapContents = false };
-    private readonly Label _bypassNote = new() { Dock = DockStyle.Fill, Height = 36, ForeColor = Color.FromArgb(173, 53, 66), Font = new Font("Times New Roman", 9), Text = "Chỉ dùng khi chưa nối van, bơm, contactor. PLC mất điện tự tắt." };
+    private readonly FlowLayoutPanel _bypassFlow = new() { Dock = DockStyle.Top, Height = 58, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+    private readonly Label _bypassNote = new() { Dock = DockStyle.Top, Height = 36, ForeColor = Color.FromArgb(173, 53, 66), Font = new Font("Times New Roman", 9), Text = "Chỉ dùng khi chưa nối van, bơm, contactor. PLC mất điện tự tắt." };
     private bool _bypassSync;
-    private readonly Label _press = new() { Dock = DockStyle.Fill, Height = 40, Font = new Font("Times New Roman", 20, FontStyle.Bold), Text = "— bar" };
-    private readonly Label _pressState = new() { Dock = DockStyle.Fill, Height = 40, ForeColor = Color.FromArgb(88, 107, 130) };
+    private readonly Label _press = new() { Dock = DockStyle.Top, Height = 40, Font = new Font("Times New Roman", 20, FontStyle.Bold), Text = "— bar" };
+    private readonly Label _pressState = new() { Dock = DockStyle.Top, Height = 40, ForeColor = Color.FromArgb(88, 107, 130) };
     private readonly CheckBox _protOn = new() { Text = "Bật bảo vệ bơm theo áp suất", AutoSize = true };
     private readonly ComboBox _range = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90 };
     private readonly NumericUpDown _low = new() { DecimalPlaces = 1, Increment = 0.1M, Minimum = 0, Maximum = 25, Width = 62 };
@@ -97,7 +97,7 @@ public class MainForm : Form
     private readonly ZoneTile[] _zones = new ZoneTile[16];
     private readonly Button _saveZones = new() { Text = "Ghi thời gian các khu", Width = 190, Height = 32 };
     private readonly Label _zonesNote = new() { AutoSize = true, ForeColor = Muted, Text = "≥ 30 s · 0 = bỏ qua · bật tay khi không chạy tự động", Padding = new Padding(8, 8, 0, 0) };
-    private readonly FlowLayoutPanel _lamps = new() { Dock = DockStyle.Fill, Height = 116, WrapContents = true };
+    private readonly FlowLayoutPanel _lamps = new() { Dock = DockStyle.Bottom, Height = 116, WrapContents = true };
     private readonly Label[] _lampLabels = new Label[LampDefs.Length];
     private readonly ListBox _log = new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, IntegralHeight = false };
 
