@@ -39,21 +39,21 @@ public class MainForm : Form
     private readonly NumericUpDown _starSec = new() { DecimalPlaces = 1, Increment = 0.1M, Minimum = 0.1M, Maximum = 3276.7M, Value = 5, Width = 70 };
     private readonly Button _starSave = new() { Text = "Ghi", Width = 60, Height = 28 };
     private readonly Label _starRead = new() { AutoSize = true, ForeColor = Muted, Padding = new Padding(0, 6, 0, 0) };
-    private readonly Label _status = new() { AutoSize = true, Text = "CHƯA KẾT NỐI" };
+    private readonly Label _status = new() { AutoSize = false, Width = 300, Height = 118, Text = "CHƯA KẾT NỐI" };
     private readonly CheckBox _detail = new() { Text = "Sơ đồ chi tiết 3 pha", AutoSize = true };
-    private readonly GroupBox _simBox = new() { Text = "Mô phỏng (không có PLC thật)", Width = 300, Height = 150, Visible = false };
+    private readonly GroupBox _simBox = new() { Text = "Mô phỏng (không có PLC thật)", Width = 290, Height = 150, Visible = false };
     private readonly Button _simFwd = new() { Text = "Nhấn nút thuận X1", Width = 135, Height = 28 };
     private readonly Button _simRev = new() { Text = "Nhấn nút nghịch X2", Width = 135, Height = 28 };
     private readonly CheckBox _simStop = new() { Text = "Giữ nút dừng khẩn (X0 nhả)", AutoSize = true };
     private readonly CheckBox _simOl = new() { Text = "Động cơ quá tải (X3 nhả)", AutoSize = true };
     private readonly PowerDiagram _diagram = new() { Dock = DockStyle.Fill };
-    private readonly ListBox _log = new() { Dock = DockStyle.Bottom, Height = 120, IntegralHeight = false };
+    private readonly ListBox _log = new() { Dock = DockStyle.Bottom, Height = 100, IntegralHeight = false };
 
     public MainForm()
     {
         Text = "Khởi động sao - tam giác đảo chiều";
         Font = new Font("Times New Roman", 11);
-        ForeColor = Ink; Size = new Size(1100, 800); StartPosition = FormStartPosition.CenterScreen;
+        ForeColor = Ink; Size = new Size(1100, 860); StartPosition = FormStartPosition.CenterScreen;
         BuildLayout();
         Lock("CHƯA KẾT NỐI");
         FormClosing += (_, _) => Disconnect();
@@ -61,7 +61,7 @@ public class MainForm : Form
 
     private static Button Cmd(string text, Color color)
     {
-        var b = new Button { Text = text, Width = 290, Height = 40, BackColor = color, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Times New Roman", 12, FontStyle.Bold) };
+        var b = new Button { Text = text, Width = 290, Height = 36, BackColor = color, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Times New Roman", 12, FontStyle.Bold) };
         b.EnabledChanged += (_, _) => b.BackColor = b.Enabled ? color : Color.FromArgb(201, 211, 222);
         return b;
     }
@@ -81,7 +81,7 @@ public class MainForm : Form
         _mode.SelectedIndexChanged += (_, _) => UpdateModeFields();
         _connect.Click += async (_, _) => { if (_dev == null) await Connect(); else Disconnect(); };
 
-        var side = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 320, Padding = new Padding(10), FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
+        var side = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 330, Padding = new Padding(10), FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
         var star = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
         star.Controls.AddRange(new Control[] { new Label { Text = "Thời gian sao (s)", AutoSize = true, Padding = new Padding(0, 6, 0, 0) }, _starSec, _starSave });
         var sim = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
