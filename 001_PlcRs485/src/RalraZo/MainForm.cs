@@ -604,9 +604,9 @@ public class MainForm : Form
         for (int z = 1; z <= 16; z++)
         {
             bool open = _snap.Y[z - 1];
-            // Y0..Y15 are the valves. An open valve that is not the current zone is still closing
-            // after a zone change.
-            string? water = !open ? null : z == current && cycle ? "ĐANG TƯỚI" : "ĐANG ĐÓNG";
+            // Y0..Y15 are the valves. An open valve that is not the current zone and not open by hand
+            // is still closing after a zone change.
+            string? water = !open || M(80 + z - 1) ? null : z == current && cycle ? "ĐANG TƯỚI" : "ĐANG ĐÓNG";
             _zones[z - 1].Show(_snap.ConfigWords[z - 1], water, true, M(80 + z - 1), !_busy && !cycle);
         }
 
