@@ -216,6 +216,7 @@ public class IrrigationProgramTests : IDisposable
         Until(() => !M(Addr.LowFault), "xoá lỗi áp thấp");
 
         _sim.Pressure10 = 70;                         // > 6.0 bar
+        _sim.Speed = 10;
         Start();
         Until(() => M(Addr.HighFault), "lỗi áp cao");
         Assert.True(D(Addr.DPressure) > 60);

@@ -101,10 +101,11 @@ public class ListPlcTests
     }
 
     [Fact]
-    public void ZoneTileChoosesTheLargestEvenUnitAndFormatsTimes()
+    public void ZoneTileChoosesTheLargestEvenUnitAndFormatsTimes() => Ui.Run(() => new Form(), f =>
     {
         var tile = new ZoneTile(1);
-        var unit = tile.Controls.OfType<FlowLayoutPanel>().SelectMany(f => f.Controls.OfType<ComboBox>()).Single();
+        f.Controls.Add(tile);
+        var unit = Ui.All(tile).OfType<ComboBox>().Single();
         foreach (var (sec, name) in new[] { (7200, "giờ"), (900, "phút"), (90, "giây") })
         {
             tile.Show((short)sec, null, true);
@@ -114,5 +115,6 @@ public class ListPlcTests
         }
         Assert.Equal("02:05", ZoneTile.Hms(125));
         Assert.Equal("1:02:05", ZoneTile.Hms(3725));
-    }
+        return Task.CompletedTask;
+    });
 }

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.ExceptionServices;
 using Xunit;
 
 namespace Tests;
@@ -7,28 +6,49 @@ namespace Tests;
 /// <summary>Chạy một cửa sổ thật trên luồng STA có vòng thông điệp (dưới Xvfb), điều khiển như người dùng.</summary>
 internal static class Ui
 {
-    public static void Run<TForm>(Func<TForm> make, Func<TForm, Task> body, int timeoutMs = 180000) where TForm : Form
+    /// <summary>
+    /// Một luồng giao diện cho cả lần chạy: Mono gửi mọi tiếp nối async của WinForms về luồng đầu tiên
+    /// tạo ngữ cảnh đồng bộ, nên mọi cửa sổ thử đều mở trên luồng này.
+    /// </summary>
+    private static readonly Lazy<SynchronizationContext> Loop = new(() =>
     {
-        Exception? error = null;
+        SynchronizationContext? context = null;
+        using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
+        {
+            context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return context!;
+    });
+
+    public static void Run<TForm>(Func<TForm> make, Func<TForm, Task> body, int timeoutMs = 120000) where TForm : Form
+    {
+        var done = new TaskCompletionSource<bool>();
+        Loop.Value.Post(_ =>
         {
             try
             {
                 var form = make();
                 form.Shown += async (_, _) =>
                 {
+                    Exception? error = null;
                     try { await body(form); }
                     catch (Exception ex) { error = ex; }
-                    finally { form.Close(); }
+                    form.Close();
+                    if (error == null) done.SetResult(true); else done.SetException(error);
                 };
-                Application.Run(form);
+                form.Show();
             }
-            catch (Exception ex) { error ??= ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(timeoutMs), "Cửa sổ không đóng trong hạn");
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+            catch (Exception ex) { done.SetException(ex); }
+        }, null);
+        Assert.True(done.Task.Wait(timeoutMs) || done.Task.IsFaulted, "Cửa sổ không đóng trong hạn");
+        done.Task.GetAwaiter().GetResult();
     }
 
     /// <summary>Đợi (vòng thông điệp vẫn chạy) tới khi điều kiện đúng.</summary>
