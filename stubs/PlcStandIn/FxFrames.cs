@@ -116,13 +116,13 @@ internal sealed class FxFrames(IFxDevice plc, int station)
             int num = dev is "X" or "Y" ? Convert.ToInt32(digits, 8) : int.Parse(digits);
             int n = Convert.ToInt32(body.Substring(12, 2), 16);
             string data = body.Substring(14);
-            string reply = (cmd, dev) switch
+            string? reply = (cmd, dev) switch
             {
                 ("BR", not ("D" or "TN")) => string.Concat(plc.ReadBits(dev, num, n).Select(b => b ? '1' : '0')),
                 ("WR", "D" or "TN") => string.Concat(plc.ReadWords(dev, num, n).Select(w => ((ushort)w).ToString("X4"))),
-                ("BW", not ("D" or "TN" or "TS")) => Enumerable.Range(0, n).All(i => plc.WriteBit(dev, num + i, data[i] == '1')) ? "" : null!,
-                ("WW", "D") => Enumerable.Range(0, n).All(i => plc.WriteWord(num + i, Convert.ToInt32(data.Substring(i * 4, 4), 16))) ? "" : null!,
-                _ => null!,
+                ("BW", not ("D" or "TN" or "TS")) => Enumerable.Range(0, n).All(i => plc.WriteBit(dev, num + i, data[i] == '1')) ? "" : null,
+                ("WW", "D") => Enumerable.Range(0, n).All(i => plc.WriteWord(num + i, Convert.ToInt32(data.Substring(i * 4, 4), 16))) ? "" : null,
+                _ => null,
             };
             if (reply == null) return Bytes((char)NAK + st + "FF06");
             if (cmd is "BW" or "WW") return Bytes((char)ACK + st + "FF");

@@ -49,6 +49,9 @@ public class MainForm : Form
     private readonly PowerDiagram _diagram = new() { Dock = DockStyle.Fill };
     private readonly ListBox _log = new() { Dock = DockStyle.Bottom, Height = 100, IntegralHeight = false };
 
+    /// <summary>Mọi nút và ô ghi xuống PLC: chỉ bật khi có dữ liệu mới.</summary>
+    private Control[] Commands => new Control[] { _mainOn, _mainOff, _fwd, _rev, _stop, _forceStop, _forceOl, _tripOl, _starSave };
+
     public MainForm()
     {
         Text = "Khởi động sao - tam giác đảo chiều";
@@ -219,7 +222,7 @@ public class MainForm : Form
     // ------------------------------------------------------------------ hiển thị
     private void Lock(string state)
     {
-        foreach (var c in new Control[] { _mainOn, _mainOff, _fwd, _rev, _stop, _forceStop, _forceOl, _tripOl, _starSave }) c.Enabled = false;
+        foreach (var c in Commands) c.Enabled = false;
         _status.Text = state; _starRead.Text = "";
         _diagram.SetState(false, false, false, false, false, false, false);
     }
@@ -228,7 +231,7 @@ public class MainForm : Form
     {
         var s = _snap!;
         _diagram.SetState(Fresh, s.Y[5], s.Y[0], s.Y[1], s.Y[2], s.Y[3], s.Y[4]);
-        foreach (var c in new Control[] { _mainOn, _mainOff, _fwd, _rev, _stop, _forceStop, _forceOl, _tripOl, _starSave }) c.Enabled = !_busy;
+        foreach (var c in Commands) c.Enabled = !_busy;
         _bypassSync = true;
         _forceStop.Checked = s.M[StdAddr.ForceStop]; _forceOl.Checked = s.M[StdAddr.ForceOl]; _tripOl.Checked = s.M[StdAddr.TripOl];
         _bypassSync = false;
