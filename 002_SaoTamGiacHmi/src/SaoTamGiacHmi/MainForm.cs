@@ -28,7 +28,7 @@ public class MainForm : Form
     private readonly ComboBox _proto = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 130 };
     private readonly NumericUpDown _station = new() { Minimum = 0, Maximum = 15, Width = 50 };
     private readonly Button _connect = new() { Text = "Kết nối", Width = 100, Height = 30 };
-    private readonly Label _link = new() { AutoSize = true, ForeColor = Muted, Padding = new Padding(8, 7, 0, 0) };
+    private readonly Label _link = new() { AutoSize = true, ForeColor = Muted, Padding = new Padding(8, 0, 0, 0) };
 
     // lệnh và trạng thái
     private readonly Button _mainOn = Cmd("K-MAIN BẬT", Blue), _mainOff = Cmd("K-MAIN TẮT", Muted),
@@ -47,7 +47,7 @@ public class MainForm : Form
     private readonly CheckBox _simStop = new() { Text = "Giữ nút dừng khẩn (X0 nhả)", AutoSize = true };
     private readonly CheckBox _simOl = new() { Text = "Động cơ quá tải (X3 nhả)", AutoSize = true };
     private readonly PowerDiagram _diagram = new() { Dock = DockStyle.Fill };
-    private readonly ListBox _log = new() { Dock = DockStyle.Bottom, Height = 100, IntegralHeight = false };
+    private readonly ListBox _log = new() { Dock = DockStyle.Bottom, Height = 80, IntegralHeight = false };
 
     /// <summary>Mọi nút và ô ghi xuống PLC: chỉ bật khi có dữ liệu mới.</summary>
     private Control[] Commands => new Control[] { _mainOn, _mainOff, _fwd, _rev, _stop, _forceStop, _forceOl, _tripOl, _starSave };
@@ -71,7 +71,7 @@ public class MainForm : Form
 
     private void BuildLayout()
     {
-        var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 44, Padding = new Padding(8, 6, 8, 0), BackColor = Color.White, WrapContents = false };
+        var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 64, Padding = new Padding(8, 6, 8, 0), BackColor = Color.White };
         _mode.Items.AddRange(new object[] { "Mô phỏng", "COM", "TCP" });
         _baud.Items.AddRange(new object[] { "9600", "19200", "38400" });
         _fmt.Items.AddRange(new object[] { "8N1", "7E1" });
