@@ -157,7 +157,10 @@ public class RalraZoFormTests
             Choice(f, "TCP (WF485)").SelectedItem = "TCP (WF485)";
             Choice(f, "Computer link").SelectedItem = "Computer link";
             Host(f).Text = "127.0.0.1";
-            Ui.All(f).OfType<NumericUpDown>().First(n => n.Maximum == 15).Value = 7;
+            var station = Ui.All(f).OfType<NumericUpDown>().First(n => n.Maximum == 15);
+            Ui.Type(station, "5");
+            Assert.Equal(5, station.Value);
+            Ui.Type(station, "7");
             return Task.CompletedTask;
         });
         Assert.True(File.Exists(Path.Combine(Config, "RalraZo", "settings.json")));

@@ -148,8 +148,10 @@ public class StarDeltaTests
     {
         Ui.Run(() => new SaoTamGiacHmi.MainForm(), async f =>
         {
+            Ui.All(f).OfType<ComboBox>().First(c => c.Items.Contains("Computer link")).SelectedItem = "Computer link";
+            Ui.Type(Ui.All(f).OfType<NumericUpDown>().First(n => n.Maximum == 15), "3");
             Ui.Find<Button>(f, "Kết nối").PerformClick();
-            await Ui.Until(() => Ui.Log(f).Contains("D8001 = 24600"), "kết nối mô phỏng");
+            await Ui.Until(() => Ui.Log(f).Contains("RS485 trạm 03 · D8001 = 24600"), "kết nối mô phỏng ở trạm đã gõ");
             await Ui.Until(() => Ui.All(f).OfType<Label>().Any(l => l.Text.StartsWith("X0 dừng (NC): ON")), "trạng thái từ PLC");
             Assert.True(Ui.Find<Button>(f, "K-MAIN BẬT").Enabled);
             Ui.Find<Button>(f, "K-MAIN BẬT").PerformClick();

@@ -68,6 +68,9 @@ internal static class Ui
     public static T Find<T>(Control root, string text) where T : Control =>
         All(root).OfType<T>().First(c => c.Text == text);
 
+    /// <summary>Gõ vào ô số như bàn phím: chữ đổi trong ô chữ bên trong, Value theo khi ô đọc lại.</summary>
+    public static void Type(NumericUpDown box, string text) => All(box).OfType<TextBox>().Single().Text = text;
+
     public static string Log(Control root) =>
         string.Join("\n", All(root).OfType<ListBox>().Single().Items.Cast<object>());
 }

@@ -54,9 +54,9 @@ public class MainForm : Form
     private readonly ComboBox _fmt = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 60 };
     private readonly Button _scan = new() { Text = "Dò cổng", Width = 90, Height = 32 };
     private readonly TextBox _host = new() { Width = 130 };
-    private readonly NumericUpDown _tcpPort = new() { Minimum = 1, Maximum = 65535, Width = 75 };
+    private readonly NumericField _tcpPort = new() { Minimum = 1, Maximum = 65535, Width = 75 };
     private readonly ComboBox _proto = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 140 };
-    private readonly NumericUpDown _station = new() { Minimum = 0, Maximum = 15, Width = 50 };
+    private readonly NumericField _station = new() { Minimum = 0, Maximum = 15, Width = 50 };
     private readonly Button _connect = new() { Text = "Kết nối", Width = 110, Height = 32 };
     private readonly Label _link = new() { AutoSize = true, ForeColor = Muted, Padding = new Padding(8, 8, 0, 0) };
     private readonly Label _state = new() { AutoSize = false, Height = 40, Dock = DockStyle.Top, Font = new Font("Times New Roman", 16, FontStyle.Bold), Text = "CHƯA KẾT NỐI", AutoEllipsis = true };
@@ -66,8 +66,8 @@ public class MainForm : Form
     private readonly Label _pump = new() { AutoSize = true }, _tank = new() { AutoSize = true };
     private readonly Button _resetTank = new() { Text = "Xóa lỗi bồn / áp", Width = 190, Height = 30 };
     private readonly CheckBox _schedOn = new() { Text = "Bật hẹn giờ hằng ngày", AutoSize = true };
-    private readonly NumericUpDown _schedH = new() { Minimum = 0, Maximum = 23, Width = 55 };
-    private readonly NumericUpDown _schedM = new() { Minimum = 0, Maximum = 59, Width = 55 };
+    private readonly NumericField _schedH = new() { Minimum = 0, Maximum = 23, Width = 55 };
+    private readonly NumericField _schedM = new() { Minimum = 0, Maximum = 59, Width = 55 };
     private readonly Button _schedSave = new() { Text = "Ghi", Width = 70, Height = 30 };
     private readonly Label _schedRead = new() { Dock = DockStyle.Top, Height = 24, ForeColor = Muted };
     private readonly GroupBox _simBox = new() { Text = "Mô phỏng (không có PLC thật)", Dock = DockStyle.Top, Height = 250, Visible = false };
@@ -85,10 +85,10 @@ public class MainForm : Form
     private readonly Label _pressState = new() { Dock = DockStyle.Top, Height = 40, ForeColor = Color.FromArgb(88, 107, 130) };
     private readonly CheckBox _protOn = new() { Text = "Bật bảo vệ bơm theo áp suất", AutoSize = true };
     private readonly ComboBox _range = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 90 };
-    private readonly NumericUpDown _low = new() { DecimalPlaces = 1, Increment = 0.1M, Minimum = 0, Maximum = 25, Width = 62 };
-    private readonly NumericUpDown _high = new() { DecimalPlaces = 1, Increment = 0.1M, Minimum = 0, Maximum = 25, Width = 62 };
-    private readonly NumericUpDown _lowSec = new() { Minimum = 1, Maximum = 300, Width = 56 };
-    private readonly NumericUpDown _settle = new() { Minimum = 1, Maximum = 300, Width = 56 };
+    private readonly NumericField _low = new() { DecimalPlaces = 1, Increment = 0.1M, Minimum = 0, Maximum = 25, Width = 62 };
+    private readonly NumericField _high = new() { DecimalPlaces = 1, Increment = 0.1M, Minimum = 0, Maximum = 25, Width = 62 };
+    private readonly NumericField _lowSec = new() { Minimum = 1, Maximum = 300, Width = 56 };
+    private readonly NumericField _settle = new() { Minimum = 1, Maximum = 300, Width = 56 };
     private readonly Button _pressSave = new() { Text = "Ghi cài đặt áp", Width = 130, Height = 30 };
     private readonly TrackBar _simPress = new() { Minimum = 0, Maximum = 100, TickFrequency = 10, Width = 200, Value = 30 };
     private bool _pressLoaded, _schedLoaded;

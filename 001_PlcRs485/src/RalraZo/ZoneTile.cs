@@ -9,7 +9,7 @@ public sealed class ZoneTile : Panel
     static readonly int[] UnitSec = [1, 60, 3600];
     readonly Label _title;
     readonly Label _status;
-    readonly NumericUpDown _val;
+    readonly NumericField _val;
     readonly ComboBox _unit;
     readonly Button _manual;
     bool _loading;
@@ -38,7 +38,7 @@ public sealed class ZoneTile : Panel
     {
         _title = new Label { Dock = DockStyle.Top, Height = 22, Font = new("Times New Roman", 12, FontStyle.Bold)};
         _status = new Label {AutoSize=false,Width=112,Height=26,TextAlign=ContentAlignment.MiddleLeft,Font=new("Times New Roman",10) };
-        _val = new NumericUpDown { Minimum = 0, Maximum = short.MaxValue, Width = 70 };
+        _val = new NumericField { Minimum = 0, Maximum = short.MaxValue, Width = 70 };
         _unit = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 62 };
         _manual = new Button { Text = "Bật tay", Width=84, Height=26, FlatStyle=FlatStyle.Flat, Padding=Padding.Empty, Margin=new(0,2,0,0), Font=new("Times New Roman",8.5F,FontStyle.Bold) };
         Number = number; Padding = new Padding(8, 4, 8, 4);

@@ -24,9 +24,9 @@ public class MainForm : Form
     private readonly ComboBox _baud = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 80 };
     private readonly ComboBox _fmt = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 60 };
     private readonly TextBox _host = new() { Width = 120, Text = "127.0.0.1" };
-    private readonly NumericUpDown _tcpPort = new() { Minimum = 1, Maximum = 65535, Value = 8899, Width = 70 };
+    private readonly NumericField _tcpPort = new() { Minimum = 1, Maximum = 65535, Value = 8899, Width = 70 };
     private readonly ComboBox _proto = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 130 };
-    private readonly NumericUpDown _station = new() { Minimum = 0, Maximum = 15, Width = 50 };
+    private readonly NumericField _station = new() { Minimum = 0, Maximum = 15, Width = 50 };
     private readonly Button _connect = new() { Text = "Kết nối", Width = 100, Height = 30 };
     private readonly Label _link = new() { AutoSize = true, ForeColor = Muted, Padding = new Padding(8, 0, 0, 0) };
 
@@ -36,7 +36,7 @@ public class MainForm : Form
     private readonly CheckBox _forceStop = new() { Text = "Bỏ qua nút dừng X0 · M20", AutoSize = true };
     private readonly CheckBox _forceOl = new() { Text = "Bỏ qua quá tải X3 · M23", AutoSize = true };
     private readonly CheckBox _tripOl = new() { Text = "Thử cắt quá tải · M24", AutoSize = true };
-    private readonly NumericUpDown _starSec = new() { DecimalPlaces = 1, Increment = 0.1M, Minimum = 0.1M, Maximum = 3276.7M, Value = 5, Width = 70 };
+    private readonly NumericField _starSec = new() { DecimalPlaces = 1, Increment = 0.1M, Minimum = 0.1M, Maximum = 3276.7M, Value = 5, Width = 70 };
     private readonly Button _starSave = new() { Text = "Ghi", Width = 60, Height = 28 };
     private readonly Label _starRead = new() { AutoSize = true, ForeColor = Muted, Padding = new Padding(0, 6, 0, 0) };
     private readonly Label _status = new() { AutoSize = false, Width = 300, Height = 118, Text = "CHƯA KẾT NỐI" };
