@@ -144,6 +144,19 @@ public class StarDeltaTests
     }
 
     [Fact]
+    public void ProgrammingPortReadsFromAnyBitAndRefusesBitsItCannotForce()
+    {
+        using var sim = new SimTransport();
+        var plc = new FxPlc(sim);
+        Until(() => plc.ReadBits('X', 0, 1)[0], "vòng quét đầu");
+        Assert.Equal(new[] { false, false, true }, plc.ReadBits('X', 1, 3));   // X1, X2, X3 (OL thường đóng)
+
+        var d = new FxProgPort(sim);
+        Assert.Throws<ArgumentException>(() => d.WriteBit("TS", 2, true));
+        Assert.False(d.ReadBits("M", 2, 1)[0]);
+    }
+
+    [Fact]
     public void FormOpensAndConnectsToTheSimulator()
     {
         Ui.Run(() => new SaoTamGiacHmi.MainForm(), async f =>

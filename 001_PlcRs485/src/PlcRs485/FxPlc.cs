@@ -15,7 +15,7 @@ public sealed class FxPlc : IDisposable
         'Y' => (ushort)(0x00a0 + start / 8),
         'M' => (ushort)(start >= 8000 ? 0x01e0 + (start - 8000) / 8 : 0x0100 + start / 8),
         'S' => (ushort)(start / 8),
-        _   => 0x0100,
+        _   => throw new System.ArgumentException("Không đọc được bit " + code + " qua cổng lập trình"),
     };
 
     /// <summary>base word force (1-bit write).</summary>
@@ -23,7 +23,7 @@ public sealed class FxPlc : IDisposable
     {
         'X' => 0x0400, 'Y' => 0x0500, 'S' => 0x0000,
         'M' => (ushort)(num >= 8000 ? 0x0F00 : 0x0800),
-        _   => 0x0800,
+        _   => throw new System.ArgumentException("Không ghi được bit " + code + " qua cổng lập trình"),
     };
 
     /// <summary>Sum = tổng các byte của body (sau STX tới ETX), lấy byte thấp.</summary>
@@ -95,11 +95,12 @@ public sealed class FxPlc : IDisposable
 
     public bool[] ReadBits(char code, int start, int count)
     {
-        // Rounds up to whole bytes, e.g. 10 bits need 2 bytes.
-        int bytes = (count + 7) / 8;
+        // Counts whole bytes from the bit offset within the first byte, e.g. start 13, count 5
+        // covers bits 5..9, which needs 2 bytes.
+        int bitOfs = start % 8, bytes = (bitOfs + count + 7) / 8;
         var d = ReadBytes(BitByteBase(code, start), (byte)bytes, slack: 4);
         var bits = new bool[count];
-        for (int i = 0; i < count; i++) bits[i] = ((d[i / 8] >> (i % 8)) & 1) != 0;
+        for (int i = 0; i < count; i++) bits[i] = ((d[(bitOfs + i) / 8] >> ((bitOfs + i) % 8)) & 1) != 0;
         return bits;
     }
 
