@@ -51,15 +51,17 @@ public class ListPlcTests
     [Fact]
     public void KnGroupsReadAndWriteFourBitsPerDigit()
     {
-        var plc = Run("LD M8000; MOV K2X0 D0; MOV K511 K2Y10; MOV K1M0 D1", 1, p =>
+        var plc = Run("LD M8000; MOV K2X0 D0; MOV K511 K2Y10; MOV K1M0 D1; MOV K4Y0 D2; MOV K4095 K3Y30", 1, p =>
         {
             p.SetBit("X0", true); p.SetBit("X3", true); p.SetBit("X7", true);
             p.SetBit("M2", true); p.SetBit("M4", true);
         });
         Assert.Equal(0x89, plc.Word("D0"));
         Assert.True(plc.Bit("Y10") && plc.Bit("Y17"));
-        Assert.False(plc.Bit("Y18"));          // chỉ 8 bit thấp được ghi
+        Assert.False(plc.Bit("Y20"));          // chỉ 8 bit thấp được ghi
         Assert.Equal(4, plc.Word("D1"));       // M4 nằm ngoài K1M0
+        Assert.Equal(0xFF00, plc.Word("D2"));  // X, Y đếm bát phân: bit 8 của K4Y0 là Y10
+        Assert.True(plc.Bit("Y43") && !plc.Bit("Y44"));
     }
 
     [Fact]

@@ -87,12 +87,12 @@ public sealed partial class ListPlc
         if (kn.Success)
         {
             // Kn selects n groups of four bits, e.g. K4M20 reads M20..M35 as a 16-bit value with
-            // M20 as bit 0.
-            int count = int.Parse(kn.Groups[1].Value) * 4;
-            int start = int.Parse(kn.Groups[3].Value);
+            // M20 as bit 0. X and Y count in octal, so K4Y0 reads Y0..Y17.
+            int count = int.Parse(kn.Groups[1].Value) * 4, radix = kn.Groups[2].Value is "X" or "Y" ? 8 : 10;
+            int start = Convert.ToInt32(kn.Groups[3].Value, radix);
             int result = 0;
             for (int i = 0; i < count; i++)
-                if (Bit(kn.Groups[2].Value + (start + i)))
+                if (Bit(kn.Groups[2].Value + Convert.ToString(start + i, radix)))
                     result |= 1 << i;
             return result;
         }
@@ -106,11 +106,11 @@ public sealed partial class ListPlc
         var kn = Kn().Match(s);
         if (kn.Success)
         {
-            int count = int.Parse(kn.Groups[1].Value) * 4;
-            int start = int.Parse(kn.Groups[3].Value);
+            int count = int.Parse(kn.Groups[1].Value) * 4, radix = kn.Groups[2].Value is "X" or "Y" ? 8 : 10;
+            int start = Convert.ToInt32(kn.Groups[3].Value, radix);
             // Only the low 4n bits of v are written; higher bits are dropped.
             for (int i = 0; i < count; i++)
-                SetBit(kn.Groups[2].Value + (start + i), (v >> i & 1) != 0);
+                SetBit(kn.Groups[2].Value + Convert.ToString(start + i, radix), (v >> i & 1) != 0);
         }
         else
         {
