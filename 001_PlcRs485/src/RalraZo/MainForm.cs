@@ -150,7 +150,7 @@ public class MainForm : Form
     private static Panel Card(string title, params Control[] body)
     {
         var p = new Panel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(14, 10, 14, 12), BackColor = Color.White, Margin = new Padding(0, 0, 0, 10) };
-        p.Paint += (_, e) => e.Graphics.DrawRectangle(new Pen(Line), 0, 0, p.Width - 1, p.Height - 1);
+        p.Paint += (_, e) => { using var pen = new Pen(Line); e.Graphics.DrawRectangle(pen, 0, 0, p.Width - 1, p.Height - 1); };
         // Dock=Top puts the control added last at the top edge. Adding in reverse keeps body items
         // in the order given, and adding the title last puts it above all of them.
         foreach (var c in body.Reverse()) p.Controls.Add(c);
@@ -317,15 +317,15 @@ public class MainForm : Form
     private void UpdateModeFields()
     {
         bool com = _mode.SelectedIndex == 0, tcp = _mode.SelectedIndex == 1, sim = _mode.SelectedIndex == 2;
-        // Serial fields stay locked while connected or while a scan runs, so the scan's port and
-        // format cannot change under it.
+        // Serial fields, mode, protocol and station stay locked while connected or while a scan
+        // runs, so the scan's settings cannot change under it.
         _port.Enabled = _baud.Enabled = _fmt.Enabled = com && _dev == null && _scanCts == null;
         _scan.Enabled = _dev == null;
         // Connect is disabled during a scan; the scan calls Connect itself when it finds a PLC.
         _connect.Enabled = _scanCts == null;
         _host.Enabled = _tcpPort.Enabled = tcp && _dev == null;
-        _proto.Enabled = _station.Enabled = !sim && _dev == null;
-        _mode.Enabled = _dev == null;
+        _proto.Enabled = _station.Enabled = !sim && _dev == null && _scanCts == null;
+        _mode.Enabled = _dev == null && _scanCts == null;
     }
 
     // ------------------------------------------------------------------ kết nối
@@ -468,7 +468,7 @@ public class MainForm : Form
         var ports = _port.Items.Cast<string>().OrderBy(p => p == _port.Text ? 0 : 1).ToArray();
         if (ports.Length == 0)
         {
-            MessageBox.Show("Không thấy cổng COM nào. Kiểm tra cáp USB và driver (CH340/FTDI/Prolific).", "Dò cổng", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            if (_selftest == null && _cycle == null) MessageBox.Show("Không thấy cổng COM nào. Kiểm tra cáp USB và driver (CH340/FTDI/Prolific).", "Dò cổng", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
         bool link = _proto.SelectedIndex == 1;
@@ -870,15 +870,15 @@ public class MainForm : Form
             {
                 // Only the bypass bits this test turned on are cleared, then it pauses so the
                 // screenshot shows the restored state.
-                if (_dev != null && (restoreStop || restorePump)) { await OnPlc(d =>
-                    (!restoreStop || d.WriteBit("M", 60, false)) && (!restorePump || d.WriteBit("M", 61, false))); rep("Đã tắt lại M60/M61 như trước khi thử"); await Task.Delay(1500); }
+                if (_dev != null && (restoreStop || restorePump)) { rep(await OnPlc(d =>
+                    (!restoreStop || d.WriteBit("M", 60, false)) && (!restorePump || d.WriteBit("M", 61, false))) ? "Đã tắt lại M60/M61 như trước khi thử" : "FAIL không tắt lại được M60/M61"); await Task.Delay(1500); }
                 Directory.CreateDirectory(_selftest!);
                 using var bmp = new Bitmap(Width, Height);
                 DrawToBitmap(bmp, new Rectangle(0, 0, Width, Height));
                 bmp.Save(Path.Combine(_selftest!, "selftest.png"));
                 File.WriteAllLines(Path.Combine(_selftest!, "selftest.txt"), report);
             }
-            catch { }
+            catch (Exception ex) { Console.Error.WriteLine("Kiểm thử: " + ex.Message); Environment.ExitCode = 1; }
             // The form closes whatever the outcome, which ends the unattended run.
             Close();
         }
@@ -987,8 +987,8 @@ public class MainForm : Form
                     // Waits for the stop sequence (pump off, valves close 2 s later) to finish
                     // before the bypasses are removed.
                     await Task.Delay(2500);
-                    await OnPlc(d => (!restoreStop || d.WriteBit("M", 60, false)) && (!restorePump || d.WriteBit("M", 61, false)));
-                    rec("Đã tắt lại M60/M61");
+                    rec(await OnPlc(d => (!restoreStop || d.WriteBit("M", 60, false)) && (!restorePump || d.WriteBit("M", 61, false)))
+                        ? "Đã tắt lại M60/M61" : "FAIL không tắt lại được M60/M61");
                     await Task.Delay(1500);
                 }
                 Directory.CreateDirectory(_cycle!);
@@ -997,7 +997,7 @@ public class MainForm : Form
                 bmp.Save(Path.Combine(_cycle!, "cycletest.png"));
                 File.WriteAllLines(Path.Combine(_cycle!, "cycletest.txt"), report);
             }
-            catch { }
+            catch (Exception ex) { Console.Error.WriteLine("Chu trình: " + ex.Message); Environment.ExitCode = 1; }
             Close();
         }
     }
