@@ -302,7 +302,8 @@ public sealed class PowerDiagram : Control
         Center(g, "3~", _fSmall, Txt, x, y + 6);
         if (run)                                              // rotation-direction arrow
         {
-            using var p = new Pen(col, 2.2f) { CustomEndCap = new AdjustableArrowCap(4, 4) };
+            using var cap = new AdjustableArrowCap(4, 4);
+            using var p = new Pen(col, 2.2f) { CustomEndCap = cap };
             // The arrow sweep's sign flips with direction: KM1 sweeps clockwise on screen,
             // otherwise anticlockwise.
             if (_km1) g.DrawArc(p, x - r - 9, y - r - 9, 2 * r + 18, 2 * r + 18, -60, 70);
@@ -500,7 +501,7 @@ public sealed class PowerDiagram : Control
     {
         // Left labels are right-aligned toward the component. NoWrap keeps each line on one row
         // inside the w-wide box.
-        var sf = new StringFormat { Alignment = left ? StringAlignment.Far : StringAlignment.Near };
+        using var sf = new StringFormat { Alignment = left ? StringAlignment.Far : StringAlignment.Near };
         sf.FormatFlags = StringFormatFlags.NoWrap;
         // Multi-line descriptions use '\n', and the line count sizes both the description box and
         // the state offset.

@@ -34,7 +34,8 @@ public sealed class SimTransport : ITransport
 
     public SimTransport()
     {
-        // Seeds D8002 in the register area; it is read back through the D8000 mapping in Resolve.
+        // Seeds D8001 (model and version) in the register area; it is read back through the D8000
+        // mapping in Resolve.
         SetWord(0xE02, 24600);
         // The first scan fires immediately and then every 10 ms; timers add the real elapsed dt,
         // so late ticks do not slow them.
