@@ -478,7 +478,6 @@ public class MainForm : Form
         _scanCts = new CancellationTokenSource();
         var ct = _scanCts.Token;
         _scan.Text = "Dừng dò";
-        _proto.Enabled = _station.Enabled = _mode.Enabled = false;
         UpdateModeFields();
         Found? found = null;
         var busy = new List<string>();
@@ -507,13 +506,12 @@ public class MainForm : Form
                     }
             return null;
         });
-        // Clearing _scanCts before UpdateModeFields re-enables the serial fields and the Connect
-        // button.
+        // Clearing _scanCts before UpdateModeFields re-enables the serial fields, mode, protocol,
+        // station and the Connect button.
         _scanCts = null;
         _scan.Text = "Dò cổng";
         _link.Text = "";
         Lock("CHƯA KẾT NỐI", "Chọn kiểu kết nối rồi bấm Kết nối");
-        _mode.Enabled = true;
         UpdateModeFields();
         if (ct.IsCancellationRequested) { Log("Đã dừng dò"); return; }
         if (found == null)
